@@ -1057,6 +1057,7 @@ namespace LocalFileBackupPlugin
 					ZipErrorAction = ZipErrorAction.InvokeErrorEvent,
 					UseZip64WhenSaving = Zip64Option.Always,
 					AlternateEncoding = Encoding.UTF8,
+					AlternateEncodingUsage = ZipOption.AsNecessary,
 					CompressionLevel = this.settings.Limits.Compression
 				};
 
@@ -1164,7 +1165,7 @@ namespace LocalFileBackupPlugin
                         {
                             if (this.platform.OS == SupportedOS.Linux && NativeMethods.statx(0, file.FullName, 0, 0, out var buf) == 0)
                             {
-                                if ((buf.Mode & 0x100) > 0)
+                                if ((buf.Mode & 0x40) > 0)
                                 {
                                     entry.Comment = "AMP:unixflags:+x";
                                 }
@@ -1203,6 +1204,7 @@ namespace LocalFileBackupPlugin
                         manifest.HashSHA1 = BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant();
                     }
                 }
+                WriteBackupsList();
 
                 // Upload to S3 (if configured for it)
                 if (this.settings.Cloud.UseS3Storage && this.settings.Cloud.S3UploadMode == S3UploadMode.AfterBackup)
