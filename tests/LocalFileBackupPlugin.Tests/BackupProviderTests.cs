@@ -15,7 +15,7 @@ namespace LocalFileBackupPlugin.Tests
 	/// The local backup jobs, run through the plugin as the example host starts it
 	/// </summary>
 	[SupportedOSPlatform("linux")]
-	public sealed class BackupProviderTests : IDisposable
+	public sealed partial class BackupProviderTests : IDisposable
 	{
 		private readonly string root = Directory.CreateTempSubdirectory("backup-tests").FullName;
 		private readonly StringWriter appOutput = new StringWriter();

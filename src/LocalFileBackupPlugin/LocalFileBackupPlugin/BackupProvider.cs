@@ -508,6 +508,7 @@ namespace LocalFileBackupPlugin
 					}
 				}
 
+				WriteBackupsList();
 				return ActionResult.Success;
 			}
 			finally
@@ -741,7 +742,7 @@ namespace LocalFileBackupPlugin
 						if (RemoveRemoteCopy)
 						{
 							await s3.DeleteObjectAsync(bucketName, toDownload.Filename);
-							toDownload.StoredLocally = false;
+							toDownload.StoredRemotely = false;
 						}
 
 						WriteBackupsList();
