@@ -59,16 +59,49 @@ namespace LocalFileBackupPlugin
 		/// </summary>
 		public enum S3StorageClasses
 		{
+			/// <summary>
+			/// No storage class is sent; the bucket's default applies
+			/// </summary>
 			None,
+			/// <summary>
+			/// S3 Standard
+			/// </summary>
 			Standard,
+			/// <summary>
+			/// S3 Intelligent-Tiering
+			/// </summary>
 			IntelligentTiering,
+			/// <summary>
+			/// S3 One Zone-Infrequent Access
+			/// </summary>
 			OneZoneInfrequentAccess,
+			/// <summary>
+			/// S3 Glacier Flexible Retrieval
+			/// </summary>
 			Glacier,
+			/// <summary>
+			/// Snow Family devices
+			/// </summary>
 			Snow,
+			/// <summary>
+			/// S3 on Outposts
+			/// </summary>
 			Outposts,
+			/// <summary>
+			/// S3 Glacier Instant Retrieval
+			/// </summary>
 			GlacierInstantRetrieval,
+			/// <summary>
+			/// S3 Glacier Deep Archive
+			/// </summary>
 			DeepArchive,
+			/// <summary>
+			/// S3 Standard-Infrequent Access
+			/// </summary>
 			StandardInfrequentAccess,
+			/// <summary>
+			/// S3 Reduced Redundancy
+			/// </summary>
 			ReducedRedundancy
 		}
 
