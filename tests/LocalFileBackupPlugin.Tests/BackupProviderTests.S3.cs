@@ -105,7 +105,7 @@ namespace LocalFileBackupPlugin.Tests
 			var (provider, manifest, file) = this.TakeRemoteOnly();
 
 			Assert.Equal(TaskState.Completed, Finish(provider.DownloadFromS3(manifest.Id)).State);
-			Assert.Equal(manifest.HashSHA1, Convert.ToHexStringLower(System.Security.Cryptography.SHA1.HashData(File.ReadAllBytes(file))));
+			Assert.Equal(manifest.HashSHA1, Sha1Of(file));
 			provider.RefreshBackupList();
 			Assert.Equal((true, true), Where(provider.BackupList.Single()));
 

@@ -47,6 +47,8 @@ namespace LocalFileBackupPlugin.Tests
 			return task;
 		}
 
+		private static string Sha1Of(string path) => Convert.ToHexStringLower(SHA1.HashData(File.ReadAllBytes(path)));
+
 		private static RunningTask Take(BackupProvider provider, string name) => Finish(provider.TakeBackup(new BackupManifest { Name = name }));
 
 		private static string[] EntryNames(BackupProvider provider, BackupManifest manifest)
@@ -77,7 +79,7 @@ namespace LocalFileBackupPlugin.Tests
 
 			var manifest = Assert.Single(provider.BackupList);
 			Assert.Equal(new[] { ".autoExclude", "__AMPBackupManifest.ampjson", "a.txt", "run.sh AMP:unixflags:+x", "sub/deep/c.txt", "日本.txt" }, EntryNames(provider, manifest));
-			var hash = Convert.ToHexStringLower(SHA1.HashData(File.ReadAllBytes(Path.Combine(provider.StorePath, manifest.Filename))));
+			var hash = Sha1Of(Path.Combine(provider.StorePath, manifest.Filename));
 			provider.RefreshBackupList();
 			Assert.Equal(hash, Assert.Single(provider.BackupList).HashSHA1);
 			Assert.StartsWith("Application quiesced" + Environment.NewLine + "Application resumed", this.appOutput.ToString());
