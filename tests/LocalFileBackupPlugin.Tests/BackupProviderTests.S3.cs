@@ -145,6 +145,10 @@ namespace LocalFileBackupPlugin.Tests
 			Assert.False(File.Exists(file));
 			provider.RefreshBackupList();
 			Assert.Equal((false, true), Where(provider.BackupList.Single()));
+
+			this.S3Client().DeleteObjectAsync(this.settings.Cloud.SanitisedBucketName, manifest.Filename).Wait();
+			Assert.Equal(TaskState.Failed, Finish(provider.RestoreBackup(manifest, true)).State);
+			Assert.True(File.Exists(Path.Combine(this.Data, "a.txt")));
 		}
 
 		[Fact]

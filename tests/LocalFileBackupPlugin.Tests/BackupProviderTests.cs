@@ -124,7 +124,7 @@ namespace LocalFileBackupPlugin.Tests
 		}
 
 		[Fact]
-		public void CyclingUnderReplaceOldestDeletesTheOldestBackupThatIsNotSticky()
+		public void CyclingDeletesTheOldestBackupsThatAreNotStickyUntilTheNewOneFits()
 		{
 			this.settings.Limits.MaxBackupCount = 2;
 			var provider = this.Start();
@@ -138,6 +138,17 @@ namespace LocalFileBackupPlugin.Tests
 
 			Assert.Equal(new[] { "three", "one" }, provider.BackupList.Select(b => b.Name));
 			Assert.False(File.Exists(Path.Combine(provider.StorePath, two.Filename)));
+
+			this.settings.Limits.MaxBackupCount = 10;
+			this.settings.Limits.MaxTotalSizeMB = 5;
+			this.Write("a.txt", new string('x', 1024 * 1024));
+			Take(provider, "1MB");
+			this.Write("a.txt", new string('x', 3 * 1024 * 1024));
+			Take(provider, "3MB");
+			Assert.Contains("this backup requires 3MB", Take(provider, "refused").Reason);
+			this.settings.Limits.ReplacePolicy = Settings.BackupReplacePolicy.ReplaceOldestUntilUnderLimit;
+			Assert.Equal(TaskState.Completed, Take(provider, "fits").State);
+			Assert.Equal(new[] { "fits", "one" }, provider.BackupList.Select(b => b.Name));
 		}
 
 		[Fact]
@@ -155,6 +166,7 @@ namespace LocalFileBackupPlugin.Tests
 				zip.AddEntry("x.txt", "no manifest");
 				zip.Save(Path.Combine(provider.StorePath, "plain.zip"));
 			}
+			File.WriteAllText(Path.Combine(provider.StorePath, "partial.zip"), "PK");
 
 			var adopted = Assert.Single(this.Start().BackupList);
 

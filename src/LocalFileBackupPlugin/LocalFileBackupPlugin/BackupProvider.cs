@@ -220,6 +220,8 @@ namespace LocalFileBackupPlugin
         /// <returns>The manifest object, or null if a manifest was not found.</returns>
         private BackupManifest GetManifestFromFile(string filename)
 		{
+			try
+			{
 			using (var zip = new ZipFile(Path.Combine(this.StorePath, filename)))
 			{
 				var entry = zip[ManifestDataEntryName];
@@ -240,6 +242,12 @@ namespace LocalFileBackupPlugin
 				// Set local availability
 				manifest.StoredLocally = true;
                 return manifest;
+			}
+			}
+			catch (Exception ex)
+			{
+				this.log.Warning($"Backup {filename} could not be read: {ex.Message}. Skipping...");
+				return null;
 			}
 		}
 
@@ -787,6 +795,11 @@ namespace LocalFileBackupPlugin
 					// Fetch from S3
 					var fetchTask = this.tasks.CreateTask("Downloading from S3", "Fetching backup to restore...", false, true);
 					await DownloadFromS3Async(toRestore, settings.Cloud.SanitisedBucketName, false)(fetchTask);
+					if (!toRestore.StoredLocally)
+					{
+						task.End(TaskState.Failed, fetchTask.Reason);
+						return;
+					}
                     wasFetchedFromS3 = true;
 				} else
 				{
@@ -890,7 +903,7 @@ namespace LocalFileBackupPlugin
 				localBackups.Count() < this.settings.Limits.MaxBackupCount &&
                 totalSize < this.settings.Limits.MaxTotalSizeMB &&
 				totalSize + newBackupSize < this.settings.Limits.MaxTotalSizeMB
-			) || (AccountForCycling && DeletingWouldAllowCycling());
+			) || (AccountForCycling && DeletingWouldAllowCycling(newBackupSize));
 		}
 
 		private void RemoveDeadBackups()
@@ -1032,7 +1045,7 @@ namespace LocalFileBackupPlugin
 			if (!MayTakeBackup(totalSizeMB, false))
 			{
 				this.log.Info("Cycling Backups...");
-				this.CycleBackups();
+				this.CycleBackups(totalSizeMB);
 			}
 
 			task.Description = $"{manifest.Name} ({totalSizeMB} MB)";
@@ -1256,8 +1269,9 @@ namespace LocalFileBackupPlugin
 		/// <summary>
 		/// Gets a list of backups to delete in order to meet the configured backups settings
 		/// </summary>
+		/// <param name="newBackupSizeMB">The size of the backup that needs the room</param>
 		/// <returns>List of backups to be delted</returns>
-		private IEnumerable<BackupManifest> GetDeleteList()
+		private IEnumerable<BackupManifest> GetDeleteList(long newBackupSizeMB)
 		{
 			var ret = new List<BackupManifest>();
 			if (this.settings.Limits.ReplacePolicy == BackupReplacePolicy.DoNotReplace) {
@@ -1290,20 +1304,20 @@ namespace LocalFileBackupPlugin
 				// If deleting the oldest backup would not meet limits, there's nothing we can do.
 				if (this.settings.Limits.ReplacePolicy == BackupReplacePolicy.ReplaceOldest)
 				{
-					if (currentSizeMB >= this.settings.Limits.MaxTotalSizeMB) {
+					if (currentSizeMB + newBackupSizeMB >= this.settings.Limits.MaxTotalSizeMB) {
 						return new List<BackupManifest>();
 					}
 
 					return ret;
 				}
-			} while (currentSizeMB >= this.settings.Limits.MaxTotalSizeMB);
+			} while (currentSizeMB + newBackupSizeMB >= this.settings.Limits.MaxTotalSizeMB);
 
 			return ret;
 		}
 
-		private void CycleBackups()
+		private void CycleBackups(long newBackupSizeMB)
 		{
-			var deleteList = this.GetDeleteList();
+			var deleteList = this.GetDeleteList(newBackupSizeMB);
 
 			// Delete the backups which were selected
 			foreach (var backup in deleteList)
@@ -1312,9 +1326,9 @@ namespace LocalFileBackupPlugin
 			}
 		}
 
-		private bool DeletingWouldAllowCycling()
+		private bool DeletingWouldAllowCycling(long newBackupSizeMB)
 		{
-			return this.GetDeleteList().Any();
+			return this.GetDeleteList(newBackupSizeMB).Any();
 		}
 
 		private void AddManifest(BackupManifest manifest)
