@@ -607,8 +607,8 @@ namespace LocalFileBackupPlugin
 							// Calculate speed
 							var elapsedTime = DateTime.UtcNow.Subtract(startTime);
 							var speed = e.TransferredBytes / elapsedTime.TotalSeconds;
-							var remainingDuration = e.TotalBytes - e.TransferredBytes;
-							var eta = remainingDuration / speed;
+							var remainingBytes = e.TotalBytes - e.TransferredBytes;
+							var eta = remainingBytes / speed;
 							var humanSpeed = Utilities.GetFriendlyFileSize(speed, 2) + "/sec";
 							var etaSpan = new TimeSpan(0, 0, (int)eta);
 
@@ -730,8 +730,8 @@ namespace LocalFileBackupPlugin
 							// Calculate speed
 							var elapsedTime = DateTime.UtcNow.Subtract(startTime);
 							var speed = e.TransferredBytes / elapsedTime.TotalSeconds;
-							var remainingDuration = e.TotalBytes - e.TransferredBytes;
-							var eta = remainingDuration / speed;
+							var remainingBytes = e.TotalBytes - e.TransferredBytes;
+							var eta = remainingBytes / speed;
 							var humanSpeed = Utilities.GetFriendlyFileSize(speed, 2) + "/sec";
 							var etaSpan = new TimeSpan(0, 0, (int)eta);
 
@@ -1113,12 +1113,12 @@ namespace LocalFileBackupPlugin
 							task.ProgressPercent = (int)(((float)bytesWritten / (float)totalSize) * 100.0);
 
 							// ETA
-							var speedData = bytesWritten / (float)elapsedTime.TotalSeconds;
-							var needed = totalSize - bytesWritten;
-							var data = needed / speedData;
-							var remainingET = Utilities.GetFriendlyFileSize(speedData, 2) + "/sec";
-							var ets = new TimeSpan(0, 0, (int)data);
-							task.Speed = $"ETA {ets} @{remainingET}";
+							var speed = bytesWritten / (float)elapsedTime.TotalSeconds;
+							var remainingBytes = totalSize - bytesWritten;
+							var eta = remainingBytes / speed;
+							var humanSpeed = Utilities.GetFriendlyFileSize(speed, 2) + "/sec";
+							var etaSpan = new TimeSpan(0, 0, (int)eta);
+							task.Speed = $"ETA {etaSpan} @{humanSpeed}";
 							break;
 					}
 				};
