@@ -196,7 +196,7 @@ namespace LocalFileBackupPlugin
 				{
 					var backups = group.Backups;
 					var total = backups.Count;
-					var last = Math.Max(1, total / tier.MaxBackups);
+					var interval = Math.Max(1, total / tier.MaxBackups);
 					var i = 0;
 					while (i < total)
 					{
@@ -205,7 +205,7 @@ namespace LocalFileBackupPlugin
 							break;
 						}
 						keepList.Add(backups[i]);
-						i += last;
+						i += interval;
 					}
 				}
 			}
@@ -471,8 +471,8 @@ namespace LocalFileBackupPlugin
 						};
 
 						try {
-							var response2 = await s3.GetObjectAsync(request);
-							using (var reader = new StreamReader(response2.ResponseStream))
+							var manifestResponse = await s3.GetObjectAsync(request);
+							using (var reader = new StreamReader(manifestResponse.ResponseStream))
 							{
 								var manifest = JsonConvert.DeserializeObject<BackupManifest>(await reader.ReadToEndAsync());
 								if (manifest == null)
