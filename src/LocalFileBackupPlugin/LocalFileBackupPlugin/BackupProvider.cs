@@ -319,9 +319,7 @@ namespace LocalFileBackupPlugin
 			}
 
 			var manifest = this.Manifests[BackupId];
-			var task = this.RestoreBackup(manifest);
-
-			return task;
+			return this.RestoreBackup(manifest);
 		}
 
 		public ActionResult RestoreBackup(BackupManifest toRestore, bool deleteFirst = false, RunningTask task = null)
@@ -345,7 +343,7 @@ namespace LocalFileBackupPlugin
 			switch (storageClass)
 			{
                 case S3StorageClasses.None:
-                    return (S3StorageClass)null;
+                    return null;
                 case S3StorageClasses.Standard:
 					return S3StorageClass.Standard;
 				case S3StorageClasses.IntelligentTiering:
@@ -527,7 +525,7 @@ namespace LocalFileBackupPlugin
 
 		public void Init()
 		{
-			var checks = Task.Run(() => VerifyBucketFiles());
+			Task.Run(() => VerifyBucketFiles());
 		}
 
         /// <summary>
@@ -779,8 +777,7 @@ namespace LocalFileBackupPlugin
 				AuthenticationRegion = this.settings.Cloud.S3AuthenticationRegion
 			};
 
-			var s3 = new AmazonS3Client(this.settings.Cloud.S3AccessKey, this.settings.Cloud.S3SecretKey, config);
-			return s3;
+			return new AmazonS3Client(this.settings.Cloud.S3AccessKey, this.settings.Cloud.S3SecretKey, config);
 		}
 
 		private async Task DoExtractBackup(BackupManifest toRestore, bool deleteFirst, RunningTask task)
@@ -847,7 +844,7 @@ namespace LocalFileBackupPlugin
                         {
 							// After each item extracts
 							case ZipProgressEventType.Extracting_AfterExtractEntry:
-                                task.ProgressPercent = (int)(((float)e.EntriesExtracted / (float)e.EntriesTotal) * 100.0);
+                                task.ProgressPercent = (int)(((float)e.EntriesExtracted / e.EntriesTotal) * 100.0);
 
                                 // Add executable flags if they are set.
                                 if (
@@ -1110,7 +1107,7 @@ namespace LocalFileBackupPlugin
 							{
 								previousBytesWritten = bytesWritten;
 							}
-							task.ProgressPercent = (int)(((float)bytesWritten / (float)totalSize) * 100.0);
+							task.ProgressPercent = (int)(((float)bytesWritten / totalSize) * 100.0);
 
 							// ETA
 							var speed = bytesWritten / (float)elapsedTime.TotalSeconds;
@@ -1442,8 +1439,7 @@ namespace LocalFileBackupPlugin
         /// </summary>
         private void WriteBackupsList()
 		{
-			string rawJson;
-			rawJson = JsonConvert.SerializeObject(this.Manifests);
+			string rawJson = JsonConvert.SerializeObject(this.Manifests);
 
 			if (!Directory.Exists(this.StorePath))
 			{
